@@ -26,7 +26,7 @@ typedef struct
 
 DWORD WNetAddConnection2W(const NETRESOURCEW *res, const WCHAR *password, const WCHAR *username, DWORD flags)
 {
-    char remote[1024], local[64], user[512], pass[512], host[1024], share[1024], dir[4096], path[4096], link[1100];
+    char remote[1024], local[64], user[512], pass[512], host[1024], share[1024], dir[4096], folder[4096], path[4096], given[1100], link[1100];
     struct stat st;
     to_utf8(res->lpRemoteName, remote, sizeof remote);
     to_utf8(res->lpLocalName, local, sizeof local);
@@ -36,16 +36,16 @@ DWORD WNetAddConnection2W(const NETRESOURCEW *res, const WCHAR *password, const 
 
     state_path(dir, sizeof dir, "shares", host);
     if (stat(dir, &st) != 0) return ERROR_BAD_NETPATH;
-    snprintf(path, sizeof path, "%s/%s", dir, share);
-    if (stat(path, &st) != 0) return ERROR_BAD_NET_NAME;
-    snprintf(path, sizeof path, "%s/%s.login", dir, share);
+    snprintf(folder, sizeof folder, "%s/%s", dir, share);
+    if (stat(folder, &st) != 0) return ERROR_BAD_NET_NAME;
+    snprintf(path, sizeof path, "%s.login", folder);
     size_t len;
     char *login = read_all(path, &len);
     if (login)
     {
         login[strcspn(login, "\r\n")] = 0;
-        snprintf(path, sizeof path, "%s:%s", user, pass);
-        int match = strcmp(login, path) == 0;
+        snprintf(given, sizeof given, "%s:%s", user, pass);
+        int match = strcmp(login, given) == 0;
         free(login);
         if (!match) return ERROR_LOGON_FAILURE;
     }
@@ -61,9 +61,8 @@ DWORD WNetAddConnection2W(const NETRESOURCEW *res, const WCHAR *password, const 
         snprintf(link, sizeof link, "%s\\", local);
     }
     else snprintf(link, sizeof link, "%s", remote);
-    snprintf(path, sizeof path, "%s/%s", dir, share);
     unlink(link);
-    symlink(path, link);
+    symlink(folder, link);
     return 0;
 }
 
