@@ -119,7 +119,7 @@ namespace LANKeeperMini
             Panel drvCard = new Panel { Dock = DockStyle.Fill, BackColor = C_CARD, Padding = new Padding(12) };
             drvCard.Paint += DrawCardBorder;
             Panel listHdr = new Panel { Dock = DockStyle.Top, Height = 36 };
-            Label llblDrv = new Label { Text = "Сетевые диски под защитой Keep-Alive:", Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = C_TEXT, AutoSize = true, Location = new Point(0, 8) };
+            Label lblDrv = new Label { Text = "Сетевые диски под защитой Keep-Alive:", Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = C_TEXT, AutoSize = true, Location = new Point(0, 8) };
             FlowLayoutPanel listBtns = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(0, 1, 0, 0), BackColor = Color.Transparent };
             Button addBtn = MakeBtn("＋ Добавить", C_BLUE, 96);
             addBtn.Height = 29;
@@ -133,7 +133,7 @@ namespace LANKeeperMini
             delBtn.Click += (s, e) => RemoveSelectedDrive();
             listBtns.Controls.AddRange(new Control[] { addBtn, impBtn, delBtn });
             listHdr.Controls.Add(listBtns);
-            listHdr.Controls.Add(llblDrv);
+            listHdr.Controls.Add(lblDrv);
 
             _lvDrives = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = false, BackColor = Color.FromArgb(14, 20, 32), ForeColor = C_TEXT, BorderStyle = BorderStyle.FixedSingle, HeaderStyle = ColumnHeaderStyle.Nonclickable };
             _lvDrives.Columns.Add("Статус", 105);
@@ -185,14 +185,14 @@ namespace LANKeeperMini
             brandBar.Controls.Add(leftBrand);
             brandBar.Controls.Add(proBtn);
 
-            Panel freeSpace = new Panel { Dock = DockStyle.Bottom, Height = 8 };
+            Panel gapBottom = new Panel { Dock = DockStyle.Bottom, Height = 8 };
             Panel gapTop = new Panel { Dock = DockStyle.Top, Height = 6 };
 
             root.Controls.Add(drvCard);
             root.Controls.Add(gapTop);
             root.Controls.Add(bar);
             root.Controls.Add(header);
-            root.Controls.Add(freeSpace);
+            root.Controls.Add(gapBottom);
             root.Controls.Add(cfgCard);
             root.Controls.Add(brandBar);
         }
@@ -553,16 +553,16 @@ namespace LANKeeperMini
                 f.BackColor = C_BG;
                 f.ForeColor = C_TEXT;
 
-                Label l1 = new Label { Text = "Сетевой путь (UNC):", Location = new Point(16, 20), AutoSize = true };
+                Label lblUnc = new Label { Text = "Сетевой путь (UNC):", Location = new Point(16, 20), AutoSize = true };
                 TextBox tUnc = new TextBox { Location = new Point(16, 42), Width = 390, Text = @"\\192.168.1.10\Share", BackColor = C_CARD, ForeColor = C_TEXT };
-                Label l2 = new Label { Text = "Буква диска:", Location = new Point(16, 76), AutoSize = true };
+                Label lblLetter = new Label { Text = "Буква диска:", Location = new Point(16, 76), AutoSize = true };
                 ComboBox cLetter = new ComboBox { Location = new Point(16, 98), Width = 120, DropDownStyle = ComboBoxStyle.DropDownList, BackColor = C_CARD, ForeColor = C_TEXT };
                 cLetter.Items.Add("(только UNC)");
                 for (char d = 'Z'; d >= 'D'; d--) cLetter.Items.Add(d + ":");
                 cLetter.SelectedIndex = 1;
-                Label l3 = new Label { Text = "Логин (опц.):", Location = new Point(150, 76), AutoSize = true };
+                Label lblUser = new Label { Text = "Логин (опц.):", Location = new Point(150, 76), AutoSize = true };
                 TextBox tUser = new TextBox { Location = new Point(150, 98), Width = 256, BackColor = C_CARD, ForeColor = C_TEXT };
-                Label l4 = new Label { Text = "Пароль (хранится в Windows Credential Manager):", Location = new Point(16, 134), AutoSize = true };
+                Label lblPass = new Label { Text = "Пароль (хранится в Windows Credential Manager):", Location = new Point(16, 134), AutoSize = true };
                 TextBox tPass = new TextBox { Location = new Point(16, 156), Width = 390, UseSystemPasswordChar = true, BackColor = C_CARD, ForeColor = C_TEXT };
 
                 Button ok = MakeBtn("Подключить и защитить", C_BLUE, 185);
@@ -572,7 +572,7 @@ namespace LANKeeperMini
                 cancel.Location = new Point(122, 202);
                 cancel.DialogResult = DialogResult.Cancel;
 
-                f.Controls.AddRange(new Control[] { l1, tUnc, l2, cLetter, l3, tUser, l4, tPass, ok, cancel });
+                f.Controls.AddRange(new Control[] { lblUnc, tUnc, lblLetter, cLetter, lblUser, tUser, lblPass, tPass, ok, cancel });
                 f.AcceptButton = ok;
                 f.CancelButton = cancel;
 
@@ -671,9 +671,9 @@ namespace LANKeeperMini
                     { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.GetEncoding(866) };
                     using (Process p = Process.Start(psi))
                     {
-                        string outLog = p.StandardOutput.ReadToEnd();
+                        string output = p.StandardOutput.ReadToEnd();
                         p.WaitForExit(4000);
-                        foreach (string ln in outLog.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                        foreach (string ln in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             int idx = ln.IndexOf(':');
                             if (idx > 0)
