@@ -472,7 +472,7 @@ namespace LANKeeperMini
 
                 _trayStatusItem.Text = gwOk ? $"ЛВС ОК ({gwMs} мс) • Диски: {driveOk}/{driveTotal}" : "Нет связи со шлюзом ЛВС";
                 _tray.Text = "LAN Keeper Mini — " + _trayStatusItem.Text;
-                Color dot = gwOk ? (((driveTotal > 0 && driveOk < driveTotal) ? C_AMBER : C_GREEN)) : C_RED;
+                Color dot = gwOk ? ((driveTotal > 0 && driveOk < driveTotal) ? C_AMBER : C_GREEN) : C_RED;
                 UpdateTrayBadge(_paused ? C_MUTED : dot);
 
                 _lvDrives.BeginUpdate();
